@@ -222,6 +222,8 @@ internal sealed class LectureWindow : Window
             Width = 110
         };
         people = new ComboBox { Width = 140, PlaceholderText = "참여자 선택" };
+        people.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<TeacherParticipant>((participant, _) =>
+            TeacherAppearance.Person(participant, teacher?.Room.ReadSnapshot(-1)?.Casters ?? []));
         microphone = new CheckBox { Content = "마이크", IsEnabled = false };
         speaker = new CheckBox { Content = "소리 듣기", IsChecked = true };
         pcSound = new CheckBox { Content = "PC 소리", IsEnabled = false };
@@ -1410,6 +1412,7 @@ internal sealed class LectureWindow : Window
                 new Avalonia.Data.Binding("ItemsSource") { Source = people }));
             bindings.Add(list.Bind(SelectingItemsControl.SelectedItemProperty,
                 new Avalonia.Data.Binding("SelectedItem") { Source = people, Mode = Avalonia.Data.BindingMode.TwoWay }));
+            list.ItemTemplate = people.ItemTemplate;
         }
         else list.ItemsSource = student?.State.Snapshot.Participants
             .Select(p => p.Name).ToArray() ?? Array.Empty<string>();

@@ -28,7 +28,7 @@ internal sealed class LinuxAudio : IAsyncDisposable
         playback = Task.Run(PlayAsync);
         microphone = Task.Run(RecordAsync);
     }
-    internal void SetMicrophone(bool enabled, BroadcastSession? teacher, ReceiverSession? student)
+    internal void SetMicrophone(bool enabled, BroadcastSession? teacher = null, ReceiverSession? student = null)
         => SetSources(enabled, false, teacher, student);
     /// <summary>
     /// Builds the capture demand. Null stops capture and means neither the broadcast nor the

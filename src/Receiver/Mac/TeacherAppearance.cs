@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using LansaLin.Broadcast.Transport;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace LansaLin.Receiver.Mac;
 
