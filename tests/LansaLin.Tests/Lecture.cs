@@ -61,15 +61,15 @@ internal sealed class RawClient : IDisposable
         client.GetStream().Write([.. JsonSerializer.SerializeToUtf8Bytes(message), (byte)'\n']);
 
     /// <summary>
-    /// The next message of that type, skipping others.
+    /// The next message of that type that matches, skipping others.
     /// </summary>
-    internal async Task<JsonNode> Next(string type)
+    internal async Task<JsonNode> Next(string type, Func<JsonNode, bool>? match = null)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         while (true)
         {
             var message = JsonNode.Parse((await reader.ReadLineAsync(timeout.Token))!)!;
-            if ((string?)message["type"] == type) return message;
+            if ((string?)message["type"] == type && match?.Invoke(message) != false) return message;
         }
     }
 
