@@ -33,7 +33,7 @@ internal sealed class ReceiverSession : IAsyncDisposable
                 {
                     case "welcome":
                         welcomed = true;
-                        Status?.Invoke("연결되었습니다. 강사의 방송을 기다리고 있습니다.");
+                        Status?.Invoke("강의에 연결되었습니다.");
                         break;
                     case "closed":
                         if (welcomed) LectureClosed?.Invoke();

@@ -28,7 +28,7 @@ public sealed class StudentJobTests : IDisposable
         await teacher.Next("room");
         window.Show();
         _ = window.JoinAsync(server.StudentLink);
-        await Ui.Until(() => Ui.Shows(window, "연결되었습니다. 강사의 방송을 기다리고 있습니다."));
+        await Ui.Until(() => Ui.Shows(window, "강의에 연결되었습니다."));
         Assert.True(Ui.Shows(window, "학생"));
         return teacher;
     }
