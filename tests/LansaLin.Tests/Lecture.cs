@@ -79,7 +79,8 @@ internal sealed class RawClient : IDisposable
 internal static class Ui
 {
     /// <summary>
-    /// Runs the UI until the condition holds, or fails after ten seconds.
+    /// Waits, running the UI where called on its thread, until the condition holds, or fails after
+    /// ten seconds.
     /// </summary>
     internal static async Task Until(Func<bool> condition)
     {
@@ -87,7 +88,7 @@ internal static class Ui
         while (!condition())
         {
             Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "timed out");
-            Dispatcher.UIThread.RunJobs();
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
             await Task.Delay(20);
         }
     }

@@ -26,23 +26,13 @@ public sealed class SoundJobTests : IDisposable
 
     private static double Loudness(IEnumerable<short> samples) => samples.Select(s => Math.Abs((double)s)).DefaultIfEmpty().Max();
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10), "timed out");
-            await Task.Delay(20);
-        }
-    }
-
     private async Task<(BroadcastSession Teacher, ReceiverSession Student)> JoinAsync()
     {
         var teacher = await BroadcastSession.ConnectAsync(server.TeacherLink, default);
         var student = new ReceiverSession();
         owned.AddRange([student, teacher]);
         _ = student.RunAsync(JoinRequest.Parse(server.StudentLink));
-        await Until(() => teacher.Room.ReadSnapshot(-1)?.Participants.Length == 2);
+        await Ui.Until(() => teacher.Room.ReadSnapshot(-1)?.Participants.Length == 2);
         return (teacher, student);
     }
 
@@ -55,7 +45,7 @@ public sealed class SoundJobTests : IDisposable
         await teacher.StartAsync(InkLayer.Blank(), default);
         using var encoder = new BroadcastOpusEncoder();
         for (var i = 0; i < 25; i++) teacher.OfferAudio(encoder.Encode(Tone(), 0));
-        await Until(() => Loudness(mixer.Read(9600)) > 4000);
+        await Ui.Until(() => Loudness(mixer.Read(9600)) > 4000);
     }
 
     [Fact]
@@ -68,16 +58,16 @@ public sealed class SoundJobTests : IDisposable
         teacher.IncomingCasterReset += caster => reset = caster;
         var key = teacher.Room.ReadSnapshot(-1)!.Participants.Single(p => p.CanInvite).Key;
         await teacher.ManageParticipantAsync(key, ParticipantAction.Invite);
-        await Until(() => student.Voice.Snapshot.Invited);
+        await Ui.Until(() => student.Voice.Snapshot.Invited);
         await student.AcceptVoiceAsync(student.Voice.Snapshot.Generation);
-        await Until(() => student.Voice.Snapshot.CanSend);
+        await Ui.Until(() => student.Voice.Snapshot.CanSend);
         using var encoder = new MicrophoneEncoder();
         var voice = student.Voice.Snapshot;
         for (var i = 0; i < 25; i++)
             await student.SendMicrophoneAsync(encoder.Encode(Tone(), (ushort)voice.Slot), voice.Generation, default);
-        await Until(() => { lock (heard) return Loudness(heard) > 4000; });
+        await Ui.Until(() => { lock (heard) return Loudness(heard) > 4000; });
         await teacher.ManageParticipantAsync(key, ParticipantAction.Revoke);
-        await Until(() => reset == key && !student.Voice.Allows(voice.Generation));
+        await Ui.Until(() => reset == key && !student.Voice.Allows(voice.Generation));
     }
 
     [Fact]
@@ -112,7 +102,7 @@ public sealed class SoundJobTests : IDisposable
         await teacher.StartAsync(InkLayer.Blank(), default);
         speaker.SetSources(true, false, teacher, null);
         speaker.Muted = false;
-        await Until(() => { Heard(20); lock (received) return Loudness(received) > 1000; });
+        await Ui.Until(() => { Heard(20); lock (received) return Loudness(received) > 1000; });
         Assert.Empty(statuses);
     }
 
@@ -126,7 +116,7 @@ public sealed class SoundJobTests : IDisposable
             string? status = null;
             var speaker = new LinuxAudio(value => status = value);
             owned.Add(speaker);
-            await Until(() => status == "스피커를 사용할 수 없습니다. Ubuntu 소리 설정과 설치 안내를 확인해 주세요.");
+            await Ui.Until(() => status == "스피커를 사용할 수 없습니다. Ubuntu 소리 설정과 설치 안내를 확인해 주세요.");
         }
         finally { setenv("PULSE_SERVER", real ?? "", 1); }
     }
