@@ -74,35 +74,37 @@ public sealed class SoundJobTests : IDisposable
     public async Task LinuxAudio_plays_the_mixer_at_its_volume_and_sends_the_teachers_microphone()
     {
         var (teacher, student) = await JoinAsync();
+        using var monitor = new GstPipeline(
+            "pulsesrc device=@DEFAULT_MONITOR@ ! audioconvert ! audio/x-raw,format=S16LE,rate=48000,channels=1 ! appsink name=out max-buffers=3 drop=true", "out");
+        // The speaker starts once the monitor runs: a monitor joining the sink upsets a playing stream's timing.
+        await Ui.Until(() => monitor.Pull(1 << 20) is not null);
         var statuses = new List<string>();
         var speaker = new LinuxAudio(statuses.Add);
         owned.Add(speaker);
-        using var monitor = new GstPipeline(
-            "pulsesrc device=@DEFAULT_MONITOR@ ! audioconvert ! audio/x-raw,format=S16LE,rate=48000,channels=1 ! appsink name=out max-buffers=3 drop=true", "out");
-        // The loudest sample that the speaker's monitor gives in the second half of that time.
-        double Heard(int milliseconds)
+        // The quietest and loudest peaks of the monitor's buffers while a fifth of a second of tone plays (NaN for none).
+        (double Quietest, double Loudest) Heard()
         {
             var clock = Stopwatch.StartNew();
-            var loudest = 0.0;
-            while (clock.ElapsedMilliseconds < milliseconds)
+            var peaks = new List<double>();
+            while (clock.ElapsedMilliseconds < 200)
             {
                 speaker.Mixer.Add(1, Tone());
-                if (monitor.Pull(1 << 20) is { } bytes && clock.ElapsedMilliseconds > milliseconds / 2)
-                    loudest = Math.Max(loudest, Loudness(Enumerable.Range(0, bytes.Length / 2).Select(j => BitConverter.ToInt16(bytes, j * 2))));
+                if (monitor.Pull(1 << 20) is { } bytes)
+                    peaks.Add(Loudness(Enumerable.Range(0, bytes.Length / 2).Select(j => BitConverter.ToInt16(bytes, j * 2))));
             }
-            return loudest;
+            return peaks.Count == 0 ? (double.NaN, double.NaN) : (peaks.Min(), peaks.Max());
         }
-        Assert.True(Heard(1000) > 6000);
+        await Ui.Until(() => Heard().Quietest > 6000);
         speaker.OutputLevel.Volume = 25;
-        Assert.InRange(Heard(1000), 1000, 3000);
+        await Ui.Until(() => Heard() is (> 1000, < 3000));
         speaker.Muted = true;
-        Assert.True(Heard(1000) < 100);
+        await Ui.Until(() => Heard().Loudest < 100);
         var received = new List<short>();
         student.Audio.Samples += (_, samples) => { lock (received) received.AddRange(samples); };
         await teacher.StartAsync(InkLayer.Blank(), default);
         speaker.SetSources(true, false, teacher, null);
         speaker.Muted = false;
-        await Ui.Until(() => { Heard(20); lock (received) return Loudness(received) > 1000; });
+        await Ui.Until(() => { Heard(); lock (received) return Loudness(received) > 1000; });
         Assert.Empty(statuses);
     }
 
