@@ -101,6 +101,8 @@ public class DeviceRulesTests
             using (var held = InstallationLock.TryAcquire())
             {
                 Assert.NotNull(held);
+                using (var second = InstallationLock.TryAcquire())
+                    Assert.NotNull(second);
                 Assert.False(TryExclusive(path, out var probe));
                 probe.Dispose();
             }

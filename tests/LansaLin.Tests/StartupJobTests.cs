@@ -24,10 +24,11 @@ public sealed class StartupJobTests
     {
         var state = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(state, "dalridex-ubuntu"));
-        using var holder = Process.Start("flock", ["-x", Path.Combine(state, "dalridex-ubuntu", "installation.lock"), "sleep", "20"]);
+        using var holder = Process.Start(new ProcessStartInfo("flock", ["-x", Path.Combine(state, "dalridex-ubuntu", "installation.lock"),
+            "sh", "-c", "echo held && exec sleep 20"]) { RedirectStandardOutput = true })!;
         try
         {
-            Thread.Sleep(500);
+            Assert.True(holder.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(10)));
             var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "LansaLin.Ubuntu.dll")])
                 { RedirectStandardError = true, Environment = { ["XDG_STATE_HOME"] = state } };
             using var program = Process.Start(start)!;
