@@ -83,7 +83,7 @@ public class DeviceRulesTests
 
     private const int LockExclusiveNonBlocking = 2 | 4;
 
-    private static bool TryExclusive(string path, out FileStream file)
+    internal static bool TryExclusive(string path, out FileStream file)
     {
         file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
         return flock((int)file.SafeFileHandle.DangerousGetHandle(), LockExclusiveNonBlocking) == 0;

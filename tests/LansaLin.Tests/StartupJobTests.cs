@@ -24,11 +24,9 @@ public sealed class StartupJobTests
     {
         var state = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(state, "dalridex-ubuntu"));
-        using var holder = Process.Start(new ProcessStartInfo("flock", ["-x", Path.Combine(state, "dalridex-ubuntu", "installation.lock"),
-            "sh", "-c", "echo held && exec sleep 20"]) { RedirectStandardOutput = true })!;
-        try
+        Assert.True(DeviceRulesTests.TryExclusive(Path.Combine(state, "dalridex-ubuntu", "installation.lock"), out var holder));
+        using (holder)
         {
-            Assert.True(holder.StandardOutput.ReadLineAsync().Wait(TimeSpan.FromSeconds(10)));
             var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "LansaLin.Ubuntu.dll")])
                 { RedirectStandardError = true, Environment = { ["XDG_STATE_HOME"] = state } };
             using var program = Process.Start(start)!;
@@ -36,6 +34,5 @@ public sealed class StartupJobTests
             program.WaitForExit();
             Assert.Equal(1, program.ExitCode);
         }
-        finally { holder.Kill(); }
     }
 }
