@@ -144,7 +144,7 @@ internal sealed class ReceiverSurface : Control, IDisposable
                 var angle = Math.Atan2(b.Y - a.Y, b.X - a.X);
                 // The head is at least 10 px or four times the size. Each wing is 0.5 rad off the
                 // shaft, pointing back from the tip.
-                var head = Math.Max(10, (double)shape.Size * 4);
+                var head = Math.Max(10, shape.Size * 4);
                 ctx.DrawLine(pen, b, new Point(b.X - head * Math.Cos(angle - 0.5), b.Y - head * Math.Sin(angle - 0.5)));
                 ctx.DrawLine(pen, b, new Point(b.X - head * Math.Cos(angle + 0.5), b.Y - head * Math.Sin(angle + 0.5)));
                 break;
