@@ -64,8 +64,8 @@ internal sealed class ScreenPortal : IDisposable
             using (Variant name = owner.Child(0)) portal.portalOwner = name.Text();
             // The handle keeps this portal reachable from the filter. FreeFilter frees it when
             // Dispose removes the filter.
-            var handle2 = GCHandle.Alloc(portal);
-            portal.filter = Native.g_dbus_connection_add_filter(portal.connection, ClosedFilter, GCHandle.ToIntPtr(handle2), FreeFilter);
+            var portalHandle = GCHandle.Alloc(portal);
+            portal.filter = Native.g_dbus_connection_add_filter(portal.connection, ClosedFilter, GCHandle.ToIntPtr(portalHandle), FreeFilter);
             // Subscribed before SelectSources, so a session closed during the dialog is noticed by
             // ThrowIfClosed.
             portal.closedSubscription = Native.g_dbus_connection_signal_subscribe(portal.connection,
@@ -216,12 +216,12 @@ internal sealed class ScreenPortal : IDisposable
     /// The returned Variant owns the reply. On failure the reply and error are released before
     /// throwing. The default timeout is 10000 ms.
     /// </summary>
-    Variant Call(string path, string face, string method, Variant? parameters = null, CancellationToken cancellation = default,
+    Variant Call(string path, string interfaceName, string method, Variant? parameters = null, CancellationToken cancellation = default,
         int timeout = 10000, string busName = Bus)
     {
         using var nativeCancellation = new NativeCancellation(cancellation);
         IntPtr result = Native.g_dbus_connection_call_sync(connection,
-            busName, path, face, method, parameters?.Value ?? IntPtr.Zero, IntPtr.Zero, 0, timeout, nativeCancellation.Handle, out IntPtr error);
+            busName, path, interfaceName, method, parameters?.Value ?? IntPtr.Zero, IntPtr.Zero, 0, timeout, nativeCancellation.Handle, out IntPtr error);
         try
         {
             Check(error, result != IntPtr.Zero, cancellation);
@@ -235,11 +235,11 @@ internal sealed class ScreenPortal : IDisposable
     }
 
     // 실패한 요청의 Request/Session 정리. XDG 포털 약속 형태로 Close 한다.
-    void TryClose(string path, string face)
+    void TryClose(string path, string interfaceName)
     {
         try
         {
-            using Variant ignored = Call(path, face, "Close", timeout: 1500);
+            using Variant ignored = Call(path, interfaceName, "Close", timeout: 1500);
         }
         catch { }
     }
@@ -345,7 +345,7 @@ internal sealed class ScreenPortal : IDisposable
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         internal delegate void Destroy(IntPtr data);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        internal delegate void Signal(IntPtr connection, IntPtr sender, IntPtr path, IntPtr face, IntPtr signal, IntPtr parameters, IntPtr data);
+        internal delegate void Signal(IntPtr connection, IntPtr sender, IntPtr path, IntPtr interfaceName, IntPtr signal, IntPtr parameters, IntPtr data);
 
         [DllImport(Gio)] internal static extern uint g_dbus_connection_add_filter(IntPtr connection, Filter callback, IntPtr data, Destroy free);
         [DllImport(Gio)] internal static extern void g_dbus_connection_remove_filter(IntPtr connection, uint filter);
@@ -358,9 +358,9 @@ internal sealed class ScreenPortal : IDisposable
         [DllImport(Gio)] internal static extern void g_cancellable_cancel(IntPtr cancellable);
         [DllImport(Gio)] internal static extern IntPtr g_bus_get_sync(int type, IntPtr cancellation, out IntPtr error);
         [DllImport(Gio)] internal static extern IntPtr g_dbus_connection_get_unique_name(IntPtr connection);
-        [DllImport(Gio)] internal static extern IntPtr g_dbus_connection_call_sync(IntPtr connection, string bus, string path, string face, string method, IntPtr parameters, IntPtr type, int flags, int timeout, IntPtr cancellation, out IntPtr error);
-        [DllImport(Gio)] internal static extern IntPtr g_dbus_connection_call_with_unix_fd_list_sync(IntPtr connection, string bus, string path, string face, string method, IntPtr parameters, IntPtr type, int flags, int timeout, IntPtr inputFds, out IntPtr outputFds, IntPtr cancellation, out IntPtr error);
-        [DllImport(Gio)] internal static extern uint g_dbus_connection_signal_subscribe(IntPtr connection, string sender, string face, string member, string path, string arg0, int flags, Signal callback, IntPtr data, IntPtr free);
+        [DllImport(Gio)] internal static extern IntPtr g_dbus_connection_call_sync(IntPtr connection, string bus, string path, string interfaceName, string method, IntPtr parameters, IntPtr type, int flags, int timeout, IntPtr cancellation, out IntPtr error);
+        [DllImport(Gio)] internal static extern IntPtr g_dbus_connection_call_with_unix_fd_list_sync(IntPtr connection, string bus, string path, string interfaceName, string method, IntPtr parameters, IntPtr type, int flags, int timeout, IntPtr inputFds, out IntPtr outputFds, IntPtr cancellation, out IntPtr error);
+        [DllImport(Gio)] internal static extern uint g_dbus_connection_signal_subscribe(IntPtr connection, string sender, string interfaceName, string member, string path, string arg0, int flags, Signal callback, IntPtr data, IntPtr free);
         [DllImport(Gio)] internal static extern void g_dbus_connection_signal_unsubscribe(IntPtr connection, uint subscription);
         [DllImport(Gio)] internal static extern int g_unix_fd_list_get(IntPtr list, int index, out IntPtr error);
 
