@@ -17,8 +17,8 @@ internal sealed class InkInput:Control {
   // areas too.
   context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
   if(anchor is not Point origin || current is not Point end || (Tool is InkTool.Pen or InkTool.Text or InkTool.Eraser))return;
-  double scale=Math.Min(Bounds.Width/1280,Bounds.Height/720);
-  Point Transform(Point p)=>new((Bounds.Width-1280*scale)/2+p.X*scale,(Bounds.Height-720*scale)/2+p.Y*scale);
+  double scale=Math.Min(Bounds.Width/InkLayer.Width,Bounds.Height/InkLayer.Height);
+  Point Transform(Point p)=>new((Bounds.Width-InkLayer.Width*scale)/2+p.X*scale,(Bounds.Height-InkLayer.Height*scale)/2+p.Y*scale);
   // Width stays at least one view pixel when the canvas is shrunk.
   var pen=new Pen(new SolidColorBrush(Color.FromUInt32(Layer.Color),1),Math.Max(1,Layer.PenWidth*scale));
   Point beginning=Transform(origin),finish=Transform(end);
@@ -28,12 +28,12 @@ internal sealed class InkInput:Control {
   else context.DrawLine(pen,beginning,finish);
  }
  Point? Map(Point point) {
-  double scale=Math.Min(Bounds.Width/1280,Bounds.Height/720);
+  double scale=Math.Min(Bounds.Width/InkLayer.Width,Bounds.Height/InkLayer.Height);
   if(scale<=0)return null;
   // This is the inverse of Transform in Render. For example, a 1280x1000 view gives scale 1 and a
   // 140-pixel top margin, so view y 140 maps to canvas y 0.
-  double x=(point.X-(Bounds.Width-1280*scale)/2)/scale,y=(point.Y-(Bounds.Height-720*scale)/2)/scale;
-  return x>=0&&y>=0&&x<1280&&y<720?new Point(x,y):null;
+  double x=(point.X-(Bounds.Width-InkLayer.Width*scale)/2)/scale,y=(point.Y-(Bounds.Height-InkLayer.Height*scale)/2)/scale;
+  return x>=0&&y>=0&&x<InkLayer.Width&&y<InkLayer.Height?new Point(x,y):null;
  }
  /// <summary>
  /// Text only reports the point; previous is cleared so later moves draw nothing.

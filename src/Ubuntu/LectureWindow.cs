@@ -59,7 +59,7 @@ internal sealed class LectureWindow : Window
     // Network and Avalonia callbacks enqueue here; the UI timer drains only
     // the capacity it can display, preventing an attacker-owned chat flood from
     // posting unbounded work back to the UI thread.
-    private readonly PublicChatBuffer inbox = new(200, 512);
+    private readonly PublicChatBuffer inbox = new(PublicChatBuffer.HistoryLimit, PublicChatBuffer.Capacity);
     private readonly CancellationTokenSource lifetime = new();
     private BroadcastSession? teacher;
     private ReceiverSession? student;
@@ -233,7 +233,7 @@ internal sealed class LectureWindow : Window
         Height = 720;
         MinWidth = 700;
         MinHeight = 540;
-        FontSize = 13;
+        FontSize = Ui.FontSize;
         Ui.Apply(this);
         Background = Brushes.White;
         inkInput = new InkInput { Layer = ink };
@@ -596,7 +596,7 @@ internal sealed class LectureWindow : Window
             var line = MacAppearance.ChatLine(message.Name, message.Text);
             line.Tag = message.Sender;
             messages.Children.Add(line);
-            while (messages.Children.Count > 200) messages.Children.RemoveAt(0);
+            while (messages.Children.Count > PublicChatBuffer.HistoryLimit) messages.Children.RemoveAt(0);
             changedChat = true;
         }
         if (changedChat && nearBottom) chatScroll.ScrollToEnd();
